@@ -295,8 +295,13 @@ namespace BoxeeLauncher
                     //start watch timer
                     _windowWatchTimer.Change(0, 500);
 
-                    //wait for BOXEE to close
-                    Boxee.WaitForExit();
+                    //wait for BOXEE to close, pumping messages so the backdrop paints and answers
+                    while (!Boxee.WaitForExit(100))
+                    {
+                        System.Windows.Forms.Application.DoEvents();
+                    }
+
+                    Boxee.Dispose();
 
                     if (_mediaCenterProcess != null)
                     {
@@ -333,6 +338,13 @@ namespace BoxeeLauncher
                         if (!background.IsDisposed)
                         {
                             background.Dispose();
+                        }
+
+                        // Disposing the form leaves its BackgroundImage, which holds Background.png
+                        // open.
+                        if (background.BackgroundImage != null)
+                        {
+                            background.BackgroundImage.Dispose();
                         }
                     }
                 }
@@ -444,11 +456,10 @@ namespace BoxeeLauncher
             }
             catch (Exception exception)
             {
-                // The timer is stopped before the rethrow, so a failing tick does not repeat every
-                // 500 ms.
+                // The timer is stopped, so a failing tick does not repeat every 500 ms. It is not
+                // rethrown: on this timer thread that would end the host process.
                 _windowWatchTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 LogException(exception);
-                throw exception;
             }
 
         }), null, Timeout.Infinite, 500);

@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.MediaCenter;
 using Microsoft.MediaCenter.Hosting;
 using Microsoft.Win32;
 using Xunit;
@@ -34,6 +37,38 @@ namespace BoxeeLauncher.Tests
                 Assert.Equal(0, host.ExitCode);
                 Assert.Contains("PlayRate 0", host.StandardOutput.ReadToEnd());
             }
+        }
+
+        [Fact]
+        public void BackdropAnswersWhileBoxeeRuns()
+        {
+            RegisterPlugin(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BoxeeLauncher.png"));
+            using (RegistryKey boxeeKey = Registry.CurrentUser.CreateSubKey("Software\\BOXEE"))
+            {
+                boxeeKey.SetValue(string.Empty, AppDomain.CurrentDomain.BaseDirectory);
+            }
+
+            bool answered = false;
+            Thread probe = new Thread(delegate ()
+            {
+                while (System.Windows.Forms.Application.OpenForms.Count == 0)
+                {
+                    Thread.Sleep(50);
+                }
+
+                IAsyncResult result = System.Windows.Forms.Application.OpenForms[0].BeginInvoke(new MethodInvoker(delegate { }));
+                answered = result.AsyncWaitHandle.WaitOne(5000);
+                foreach (Process boxee in Process.GetProcessesByName("BOXEE"))
+                {
+                    boxee.Kill();
+                }
+            });
+            probe.IsBackground = true;
+            probe.Start();
+
+            new MyAddIn().Launch(new AddInHost { MediaCenterEnvironment = new MediaCenterEnvironment() });
+            probe.Join();
+            Assert.True(answered);
         }
 
         [Fact]
