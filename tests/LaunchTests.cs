@@ -43,10 +43,7 @@ namespace BoxeeLauncher.Tests
         public void BackdropAnswersWhileBoxeeRuns()
         {
             RegisterPlugin(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BoxeeLauncher.png"));
-            using (RegistryKey boxeeKey = Registry.CurrentUser.CreateSubKey("Software\\BOXEE"))
-            {
-                boxeeKey.SetValue(string.Empty, AppDomain.CurrentDomain.BaseDirectory);
-            }
+            RegisterBoxee(AppDomain.CurrentDomain.BaseDirectory);
 
             bool answered = false;
             Thread probe = new Thread(delegate ()
@@ -96,10 +93,7 @@ namespace BoxeeLauncher.Tests
             {
                 RegisterPlugin(Path.Combine(pluginFolder, "BoxeeLauncher.png"));
                 File.WriteAllText(configPath, goodConfig);
-                using (RegistryKey boxeeKey = Registry.CurrentUser.CreateSubKey("Software\\BOXEE"))
-                {
-                    boxeeKey.SetValue(string.Empty, pluginFolder);
-                }
+                RegisterBoxee(pluginFolder);
             });
         }
 
@@ -112,6 +106,14 @@ namespace BoxeeLauncher.Tests
                 {
                     entryPointKey.SetValue("ImageUrl", imageUrl);
                 }
+            }
+        }
+
+        private static void RegisterBoxee(string folder)
+        {
+            using (RegistryKey boxeeKey = Registry.CurrentUser.CreateSubKey("Software\\BOXEE"))
+            {
+                boxeeKey.SetValue(string.Empty, folder);
             }
         }
 
