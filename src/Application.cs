@@ -416,7 +416,7 @@ namespace BoxeeLauncher
         /// <summary>
         /// static field because this needs to persist after application leaves scope
         /// </summary>
-        static System.Threading.Timer _windowWatchTimer = new System.Threading.Timer(new TimerCallback(delegate (Object sender) 
+        static System.Threading.Timer _windowWatchTimer = new System.Threading.Timer(new TimerCallback(delegate (Object state) 
         {
             try
             {
@@ -442,14 +442,12 @@ namespace BoxeeLauncher
 
                 if (_mediaCenterProcess.MainWindowHandle == GetForegroundWindow()) 
                 {                    
-                    Process mediaCenter = null;
                     // The first process named BOXEE is asked to close, not the one GoToMenu
                     // started. Closing it lets WaitForExit in GoToMenu return.
                     Process[] boxeeProcesses = Process.GetProcessesByName("BOXEE");
                     if (boxeeProcesses.Length > 0)
                     {
-                        mediaCenter = boxeeProcesses[0];
-                        mediaCenter.CloseMainWindow();                        
+                        boxeeProcesses[0].CloseMainWindow();                        
                         _windowWatchTimer.Change(Timeout.Infinite, Timeout.Infinite);
                     }
                 }
