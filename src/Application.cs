@@ -184,9 +184,9 @@ namespace BoxeeLauncher
 
                     //start BOXEE
                     string boxeeFilePath = string.Empty;
-                    using (RegistryKey softwareRegistryKey = Registry.CurrentUser)
+                    using (RegistryKey currentUserKey = Registry.CurrentUser)
                     {
-                        using (RegistryKey boxeeRegistryKey = softwareRegistryKey.OpenSubKey("Software\\BOXEE"))
+                        using (RegistryKey boxeeRegistryKey = currentUserKey.OpenSubKey("Software\\BOXEE"))
                         {
                             if (boxeeRegistryKey == null)
                             {
@@ -196,13 +196,13 @@ namespace BoxeeLauncher
 
                             // Passing null reads the key's default value, which is expected to
                             // hold the install directory.
-                            object boxeeFilePathValue = boxeeRegistryKey.GetValue(null);
-                            if (boxeeFilePathValue == null)
+                            object boxeeDirectoryValue = boxeeRegistryKey.GetValue(null);
+                            if (boxeeDirectoryValue == null)
                             {
                                 throw new InvalidOperationException("BOXEE is not installed properly. Registry key default value could not be found at HCKU\\Software\\BOXEE.");
                             }
 
-                            DirectoryInfo boxeeDirectory = new DirectoryInfo(boxeeFilePathValue.ToString());
+                            DirectoryInfo boxeeDirectory = new DirectoryInfo(boxeeDirectoryValue.ToString());
                             if (!boxeeDirectory.Exists)
                             {
                                 throw new InvalidOperationException("BOXEE is not installed properly. Registered install path could not be found.");
