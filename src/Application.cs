@@ -67,13 +67,13 @@ namespace BoxeeLauncher
             if (string.IsNullOrEmpty(_logPath))
             {
                 //set up empty log file
-                DirectoryInfo logginDirectory = new DirectoryInfo(Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BoxeeLauncher"));
-                if (!logginDirectory.Exists)
+                DirectoryInfo logDirectory = new DirectoryInfo(Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BoxeeLauncher"));
+                if (!logDirectory.Exists)
                 {
-                    logginDirectory.Create();
+                    logDirectory.Create();
                 }
 
-                FileInfo logFile = new FileInfo(Path.Combine(logginDirectory.FullName, "logfile.txt"));
+                FileInfo logFile = new FileInfo(Path.Combine(logDirectory.FullName, "logfile.txt"));
                 if (!logFile.Exists)
                 {
                     logFile.Create().Dispose();
